@@ -119,6 +119,7 @@ namespace UnityEngine
     {
         MouseDown,
         MouseUp,
+        Repaint,
         Used
     }
 

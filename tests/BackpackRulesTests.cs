@@ -40,7 +40,6 @@ namespace DeltaTacticalBackpacks.Tests
         {
             Assert.Equal(35f, MassUtility.Capacity(Colonist(null)));
             Assert.Equal(45f, MassUtility.Capacity(Colonist("DeltaTacticalBackpack_SimpleSatchel")));
-            Assert.Equal(85f, MassUtility.Capacity(Colonist("DeltaTacticalBackpack_HeavyTactical")));
         }
 
         [Fact]

@@ -23,18 +23,6 @@ namespace DeltaTacticalBackpacks.Tests
             while (Find.TickManager.TicksGame % 250 != 0);
         }
 
-        private static (Pawn, CompBackpackUi) WearerWith(params Thing[] stored)
-        {
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleTactical", stored);
-            foreach (Thing thing in stored)
-            {
-                Pack(pawn).TryAddThing(thing, out _);
-            }
-
-            Find.TickManager.RegisterAllTickabilityFor(pawn);
-            return (pawn, Pack(pawn));
-        }
-
         [Fact]
         public void WornBackpack_RaisesCapacityByItsOffset()
         {
@@ -58,7 +46,7 @@ namespace DeltaTacticalBackpacks.Tests
         public void StoredFood_AgesEveryRareTick_SlowerInTheCold()
         {
             Thing meal = Make("MealSimple");
-            WearerWith(meal);
+            WearerWith("DeltaTacticalBackpack_SimpleTactical", meal);
             var rot = meal.TryGetComp<CompRottable>();
 
             TickRare();
@@ -84,7 +72,7 @@ namespace DeltaTacticalBackpacks.Tests
         {
             Thing meat = Make("Meat_Raw", 10);
             Thing meal = Make("MealSimple");
-            (_, CompBackpackUi pack) = WearerWith(meat, meal);
+            (_, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", meat, meal);
             meat.TryGetComp<CompRottable>().RotProgress = 2 * 60000f + 59900f;
             meal.TryGetComp<CompRottable>().RotProgress = 4 * 60000f - 100f;
             meat.HitPoints = 60;
@@ -102,7 +90,7 @@ namespace DeltaTacticalBackpacks.Tests
         public void DestroyingABackpack_DestroysItsContents()
         {
             Thing steel = Make("Steel", 5);
-            (_, CompBackpackUi pack) = WearerWith(steel);
+            (_, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", steel);
 
             pack.parent.Destroy();
 
@@ -116,7 +104,7 @@ namespace DeltaTacticalBackpacks.Tests
             Thing gun = Make("Gun_Revolver");
             gun.TryGetComp<CompQuality>().SetQuality(QualityCategory.Good);
             Thing meal = Make("MealSimple");
-            (Pawn pawn, CompBackpackUi pack) = WearerWith(Make("Steel", 7), gun, meal);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", Make("Steel", 7), gun, meal);
             Assert.True(pack.TryMoveOrSwap(pack.Entries[1], 2, 2, true));
             TickRare();
 
@@ -142,7 +130,7 @@ namespace DeltaTacticalBackpacks.Tests
             good.TryGetComp<CompQuality>().SetQuality(QualityCategory.Legendary);
             Thing poor = Make("Gun_Revolver");
             poor.TryGetComp<CompQuality>().SetQuality(QualityCategory.Poor);
-            (_, CompBackpackUi pack) = WearerWith(good, poor, Make("Steel", 3));
+            (_, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", good, poor, Make("Steel", 3));
 
             Assert.Equal(new[] { BackpackEntry.BackgroundLegendary, BackpackEntry.BackgroundDefault, BackpackEntry.BackgroundDefault }, pack.Entries.Select(e => e.backgroundStyle));
         }

@@ -72,12 +72,7 @@ namespace DeltaTacticalBackpacks.Tests
             Thing gun = Make("Gun_Revolver");
             Thing steel = Make("Steel", 10);
             Thing meal = Make("MealSimple");
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleTactical", gun, steel, meal);
-            CompBackpackUi pack = Pack(pawn);
-            foreach (Thing thing in new[] { gun, steel, meal })
-            {
-                pack.TryAddThing(thing, out _);
-            }
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", gun, steel, meal);
 
             OpenWindow(pawn);
             Drag(pack, 0, 1, 3, 1);
@@ -101,10 +96,7 @@ namespace DeltaTacticalBackpacks.Tests
         {
             Thing gun = Make("Gun_Revolver");
             Thing steel = Make("Steel", 10);
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleSatchel", gun, steel);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(gun, out _);
-            pack.TryAddThing(steel, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleSatchel", gun, steel);
             OpenWindow(pawn);
 
             foreach (var (x, y) in new[] { (0, 0), (1, 0) })
@@ -125,9 +117,7 @@ namespace DeltaTacticalBackpacks.Tests
         public void MiddleClickOnAStack_SplitsTheChosenCountIntoANewCell()
         {
             Thing steel = Make("Steel", 10);
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleSatchel", steel);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(steel, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleSatchel", steel);
             OpenWindow(pawn);
 
             Input(EventType.MouseDown, 2, Cell(pack, 0, 0));
@@ -143,9 +133,7 @@ namespace DeltaTacticalBackpacks.Tests
         public void Split_KeepsOneUnit_AndASingleCannotSplit()
         {
             Thing steel = Make("Steel", 10);
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleSatchel", steel);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(steel, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleSatchel", steel);
 
             Assert.True(pack.TrySplitEntry(pack.Entries[0], 10));
             Assert.Equal(new[] { 1, 9 }, pack.Entries.Select(e => e.thing.stackCount));
@@ -157,10 +145,7 @@ namespace DeltaTacticalBackpacks.Tests
         {
             Thing steel = Make("Steel", 10);
             Thing gun = Make("Gun_Revolver");
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleTactical", steel, gun);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(steel, out _);
-            pack.TryAddThing(gun, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", steel, gun);
             pack.TrySplitEntry(EntryOf(pack, steel), 4);
             OpenWindow(pawn);
 
@@ -176,12 +161,11 @@ namespace DeltaTacticalBackpacks.Tests
         public void RightClick_ShowsTheEntryInTheInfoBox()
         {
             Thing meal = Make("MealSimple");
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleSatchel", meal);
-            Pack(pawn).TryAddThing(meal, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleSatchel", meal);
             OpenWindow(pawn);
             Assert.DoesNotContain(meal.GetInspectString(), Widgets.labelsDrawn);
 
-            Input(EventType.MouseDown, 1, Cell(Pack(pawn), 0, 0));
+            Input(EventType.MouseDown, 1, Cell(pack, 0, 0));
             Input(EventType.Repaint, 0, Vector2.zero);
 
             Assert.Contains(meal.LabelCap, Widgets.labelsDrawn);
@@ -193,10 +177,7 @@ namespace DeltaTacticalBackpacks.Tests
         {
             Thing gun = Make("Gun_Revolver");
             Thing steel = Make("Steel", 5);
-            Pawn pawn = Colonist("DeltaTacticalBackpack_SimpleTactical", gun, steel);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(gun, out _);
-            pack.TryAddThing(steel, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_SimpleTactical", gun, steel);
             pack.TryMoveOrSwap(EntryOf(pack, steel), 3, 4, false);
 
             Assert.False(pack.TryMoveOrSwap(EntryOf(pack, steel), 0, 0, false));
@@ -208,9 +189,7 @@ namespace DeltaTacticalBackpacks.Tests
         public void MoveOntoAHoleInTheLayout_IsRefused()
         {
             Thing steel = Make("Steel", 5);
-            Pawn pawn = Colonist("DeltaTacticalBackpack_LargeMountaineering", steel);
-            CompBackpackUi pack = Pack(pawn);
-            pack.TryAddThing(steel, out _);
+            (Pawn pawn, CompBackpackUi pack) = WearerWith("DeltaTacticalBackpack_LargeMountaineering", steel);
 
             Assert.False(pack.IsValidCell(0, 4));
             Assert.False(pack.TryMoveOrSwap(pack.Entries[0], 0, 4, false));

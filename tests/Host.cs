@@ -70,6 +70,21 @@ namespace DeltaTacticalBackpacks.Tests
         protected static CompBackpackUi Pack(Pawn pawn) => BackpackUtility.EquippedBackpack(pawn);
 
         /// <summary>
+        /// A colonist wearing the backpack with the things stored in it, ticked by the game.
+        /// </summary>
+        protected static (Pawn, CompBackpackUi) WearerWith(string backpackDefName, params Thing[] stored)
+        {
+            Pawn pawn = Colonist(backpackDefName, stored);
+            foreach (Thing thing in stored)
+            {
+                Pack(pawn).TryAddThing(thing, out _);
+            }
+
+            Find.TickManager.RegisterAllTickabilityFor(pawn);
+            return (pawn, Pack(pawn));
+        }
+
+        /// <summary>
         /// A left press on the store button of the thing's row in the pawn's gear tab.
         /// </summary>
         protected static void ClickStore(Pawn pawn, Thing thing)

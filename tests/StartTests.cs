@@ -36,7 +36,9 @@ namespace DeltaTacticalBackpacks.Tests
             Assert.All(names.Where(n => n.key), n => Assert.True(n.name.CanTranslate(), n.name));
             Assert.All(names.Where(n => !n.key), n => Assert.True(
                 DefDatabase<ThingDef>.GetNamedSilentFail(n.name) != null || DefDatabase<ApparelLayerDef>.GetNamedSilentFail(n.name) != null, n.name));
-            Assert.Equal(7, DefDatabase<ThingDef>.AllDefs.Count(BackpackUtility.IsTacticalBackpackDef));
+            var backpacks = DefDatabase<ThingDef>.AllDefs.Where(BackpackUtility.IsTacticalBackpackDef).ToList();
+            Assert.Equal(7, backpacks.Count);
+            Assert.All(backpacks, def => Assert.NotNull(def.uiIcon));
         }
 
         [Fact]

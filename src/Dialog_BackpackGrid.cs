@@ -375,9 +375,15 @@ namespace DeltaTacticalBackpacks
         private void HandleGridInput(Rect gridRect)
         {
             Event current = Event.current;
-            // Input is handled only while the mouse is over the grid rect.
+            // Input is handled only while the mouse is over the grid rect, except that a left
+            // release anywhere ends a drag, leaving the entry where it was.
             if (!Mouse.IsOver(gridRect))
             {
+                if (current.type == EventType.MouseUp && current.button == 0)
+                {
+                    dragging = null;
+                }
+
                 return;
             }
 

@@ -85,6 +85,13 @@ namespace DeltaTacticalBackpacks.Tests
             Drag(pack, 3, 0, 0, 3, rotate: true);
             Assert.Equal((0, 3, 2, 1), Place(EntryOf(pack, gun)));
 
+            // A release outside the grid ends the drag, so a later click on an empty cell moves nothing.
+            Input(EventType.MouseDown, 0, Cell(pack, 1, 0));
+            Input(EventType.MouseUp, 0, new Vector2(5f, 5f));
+            Input(EventType.MouseDown, 0, Cell(pack, 3, 3));
+            Input(EventType.MouseUp, 0, Cell(pack, 3, 3));
+            Assert.Equal((1, 0), (EntryOf(pack, meal).x, EntryOf(pack, meal).y));
+
             pack.TrySplitEntry(EntryOf(pack, steel), 4);
             Drag(pack, 0, 0, 2, 0);
             Assert.Equal(10, EntryOf(pack, steel).thing.stackCount);

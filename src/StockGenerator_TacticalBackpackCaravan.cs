@@ -32,7 +32,7 @@ namespace DeltaTacticalBackpacks
         /// <summary>
         /// Tech levels with no entry here, such as Neolithic or Medieval, get no backpacks.
         /// </summary>
-        private static readonly TradeGroup[] TradeGroups = new TradeGroup[3]
+        private static readonly TradeGroup[] TradeGroups = new TradeGroup[]
         {
             new TradeGroup(TechLevel.Industrial, "DeltaTacticalBackpack_SimpleSatchel"),
             new TradeGroup(TechLevel.Spacer, "DeltaTacticalBackpack_SimpleTactical", "DeltaTacticalBackpack_LargeMountaineering"),
@@ -61,18 +61,18 @@ namespace DeltaTacticalBackpacks
 
             // Names that fail to resolve are silently dropped, so a missing def shrinks the pool
             // instead of throwing.
-            List<ThingDef> defs = tradeGroup.Value.defNames.Select((string defName) => DefDatabase<ThingDef>.GetNamedSilentFail(defName)).Where((ThingDef def) => def != null).ToList();
+            List<ThingDef> defs = tradeGroup.Value.defNames.Select(defName => DefDatabase<ThingDef>.GetNamedSilentFail(defName)).Where(def => def != null).ToList();
             // The roll gives 0 or 1, capped by the pool size: an empty pool or a roll of 0 stocks
             // nothing. Removing each picked def keeps a def from repeating if more picks were
             // allowed.
-            int num = Mathf.Min(Rand.RangeInclusive(0, 1), defs.Count);
-            for (int i = 0; i < num; i++)
+            int pickCount = Mathf.Min(Rand.RangeInclusive(0, 1), defs.Count);
+            for (int i = 0; i < pickCount; i++)
             {
-                ThingDef def2 = defs.RandomElement();
-                defs.Remove(def2);
+                ThingDef pickedDef = defs.RandomElement();
+                defs.Remove(pickedDef);
                 // The heavy model always comes as a single item; the others come as 1 or 2.
-                int count = ((def2.defName == "DeltaTacticalBackpack_HeavyTactical") ? 1 : Rand.RangeInclusive(1, 2));
-                foreach (Thing item in StockGeneratorUtility.TryMakeForStock(def2, count, faction))
+                int count = pickedDef.defName == "DeltaTacticalBackpack_HeavyTactical" ? 1 : Rand.RangeInclusive(1, 2);
+                foreach (Thing item in StockGeneratorUtility.TryMakeForStock(pickedDef, count, faction))
                 {
                     yield return item;
                 }
@@ -81,13 +81,12 @@ namespace DeltaTacticalBackpacks
 
         private static TradeGroup? TradeGroupFor(TechLevel techLevel)
         {
-            TradeGroup[] tradeGroups = TradeGroups;
-            for (int i = 0; i < tradeGroups.Length; i++)
+            for (int i = 0; i < TradeGroups.Length; i++)
             {
-                TradeGroup value = tradeGroups[i];
-                if (value.techLevel == techLevel)
+                TradeGroup group = TradeGroups[i];
+                if (group.techLevel == techLevel)
                 {
-                    return value;
+                    return group;
                 }
             }
 

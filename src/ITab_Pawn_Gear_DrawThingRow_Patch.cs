@@ -26,16 +26,16 @@ return;
 }
 
 Pawn pawn = BackpackUtility.InventoryOwner(thing);
-CompBackpackUi compBackpackUi = BackpackUtility.EquippedBackpack(pawn);
+CompBackpackUi backpack = BackpackUtility.EquippedBackpack(pawn);
 // Backpacks get no button, including the worn one, so a backpack is never stored inside another.
-if (pawn == null || compBackpackUi == null || thing == compBackpackUi.parent || BackpackUtility.IsTacticalBackpack(thing))
+if (pawn == null || backpack == null || thing == backpack.parent || BackpackUtility.IsTacticalBackpack(thing))
 {
 return;
 }
 
 Rect rect = new Rect(width - 154f, __state + 2f, 24f, 24f);
 TooltipHandler.TipRegion(rect, "DeltaTacticalBackpack_StoreInBackpack".Translate());
-if (!Widgets.ButtonImage(rect, compBackpackUi.parent.def.uiIcon))
+if (!Widgets.ButtonImage(rect, backpack.parent.def.uiIcon))
 {
 return;
 }
@@ -45,13 +45,13 @@ if (thing.stackCount > 1)
 // The slider runs from 1 to the full stack and starts at the full stack.
 Find.WindowStack.Add(new Dialog_Slider("DeltaTacticalBackpack_SelectStoreCount".Translate(thing.LabelCap), 1, thing.stackCount, delegate(int count)
 {
-TryStoreCount(compBackpackUi, thing, count);
+TryStoreCount(backpack, thing, count);
 }, thing.stackCount));
 return;
 }
 
 // A failed store shows the component's reason as a rejected-input message.
-if (!compBackpackUi.TryAddThing(thing, out var rejectReason))
+if (!backpack.TryAddThing(thing, out var rejectReason))
 {
 Messages.Message(rejectReason, MessageTypeDefOf.RejectInput, historical: false);
 }

@@ -16,9 +16,9 @@ public static void Postfix(StatDef ___stat, StatRequest req, ref float __result)
 Pawn pawn = req.Pawn ?? (req.Thing as Pawn);
 if (___stat == StatDefOf.HuntingStealth && pawn?.apparel?.WornApparel != null)
 {
-foreach (Apparel item in pawn.apparel.WornApparel)
+foreach (Apparel apparel in pawn.apparel.WornApparel)
 {
-if (item?.def?.defName == "DeltaTacticalBackpack_ReconTactical")
+if (apparel?.def?.defName == "DeltaTacticalBackpack_ReconTactical")
 {
 __result *= 2f;
 // Stopping at the first match applies the doubling only once.

@@ -181,8 +181,7 @@ namespace DeltaTacticalBackpacks
                 // overflows by 5 and a free cell is required before anything moves.
                 var availableSpace = AvailableStackSpaceFor(thing);
                 var overflow = Mathf.Max(0, count - availableSpace);
-                int freeX, freeY;
-                if (overflow > 0 && !TryFindFreeRect(1, 1, out freeX, out freeY))
+                if (overflow > 0 && !TryFindFreeRect(1, 1, out _, out _))
                 {
                     reason = "DeltaTacticalBackpack_NoSpace".Translate();
                     return false;
@@ -195,8 +194,7 @@ namespace DeltaTacticalBackpacks
                 return true;
             }
 
-            var singleThing = thing;
-            var gridSize = GetThingGridSize(singleThing);
+            var gridSize = GetThingGridSize(thing);
             int x;
             int y;
             // Tries the mass-based size first, then the rotated shape; a 1x2 item that does not
@@ -216,7 +214,7 @@ namespace DeltaTacticalBackpacks
 
             // Taking from the source after the spot is found means a full grid never detaches the
             // item from its holder.
-            singleThing = TakeFromSource(thing, count);
+            var singleThing = TakeFromSource(thing, count);
             entries.Add(new BackpackEntry
             {
                 thing = singleThing,
@@ -277,9 +275,7 @@ namespace DeltaTacticalBackpacks
                 return false;
             }
 
-            int x;
-            int y;
-            return TryFindFreeRect(1, 1, out x, out y);
+            return TryFindFreeRect(1, 1, out _, out _);
         }
 
         public bool TrySplitEntry(BackpackEntry entry, int count)
@@ -1030,7 +1026,7 @@ namespace DeltaTacticalBackpacks
                     continue;
                 }
 
-                var oldDay = rot.RotProgress;
+                var oldProgress = rot.RotProgress;
                 // Progress advances by the temperature-scaled rot rate times the ticks elapsed, so
                 // colder surroundings slow the ageing.
                 rot.RotProgress += GenTemperature.RotRateAtTemperature(contentsTemperature) * delta;
@@ -1047,7 +1043,7 @@ namespace DeltaTacticalBackpacks
                 // Progress is in ticks, and damage is dealt only when it crosses a 60000-tick day
                 // boundary, so it lands once per day rather than every step. Example: 59900 plus
                 // 250 gives 60150, which crosses day 0 into day 1.
-                if (Mathf.FloorToInt(oldDay / 60000f) == Mathf.FloorToInt(rot.RotProgress / 60000f))
+                if (Mathf.FloorToInt(oldProgress / 60000f) == Mathf.FloorToInt(rot.RotProgress / 60000f))
                 {
                     continue;
                 }

@@ -180,8 +180,8 @@ namespace DeltaTacticalBackpacks
             Rect viewRect = new(rect.x + 12f, rect.y + 42f, rect.width - 24f, rect.height - 54f);
             // Cells sit on a 48 px pitch (46 px cell plus 2 px gap) with no trailing gap, so 8
             // columns make 8*48-2 = 382 px.
-            float gridWidth = backpack.Columns * 48f - 2f;
-            float gridHeight = backpack.Rows * 48f - 2f;
+            float gridWidth = backpack.Columns * (CellSize + CellGap) - CellGap;
+            float gridHeight = backpack.Rows * (CellSize + CellGap) - CellGap;
             Rect gridRect = new(viewRect.x, viewRect.y, gridWidth, gridHeight);
             // Each axis is centred on its own when it fits. This centred rect is used only in the
             // no-scroll branch.
@@ -287,7 +287,7 @@ namespace DeltaTacticalBackpacks
         {
             // The tint is dropped to 0.45 alpha so the cells under the dragged entry stay visible.
             // A null entry falls back to style 0, which is ItemColor.
-            Color cellColor = ItemBackgroundColor(entry?.backgroundStyle ?? 0);
+            Color cellColor = ItemBackgroundColor(entry?.backgroundStyle ?? BackpackEntry.BackgroundDefault);
             Widgets.DrawBoxSolid(rect, new Color(cellColor.r, cellColor.g, cellColor.b, 0.45f));
             if (entry?.thing?.Graphic?.MatSingle?.mainTexture != null)
             {
@@ -300,11 +300,11 @@ namespace DeltaTacticalBackpacks
         {
             return backgroundStyle switch
             {
-                1 => QualityNormalColor,
-                2 => QualityGoodColor,
-                3 => QualityExcellentColor,
-                4 => QualityMasterworkColor,
-                5 => QualityLegendaryColor,
+                BackpackEntry.BackgroundNormal => QualityNormalColor,
+                BackpackEntry.BackgroundGood => QualityGoodColor,
+                BackpackEntry.BackgroundExcellent => QualityExcellentColor,
+                BackpackEntry.BackgroundMasterwork => QualityMasterworkColor,
+                BackpackEntry.BackgroundLegendary => QualityLegendaryColor,
                 _ => ItemColor
             };
         }
@@ -389,8 +389,8 @@ namespace DeltaTacticalBackpacks
 
             // The pixel offset is divided by the 48 px pitch, so a 2 px gap counts toward the cell
             // to its left or above. An offset of 100 px gives cell 2.
-            int cellX = Mathf.FloorToInt((current.mousePosition.x - gridRect.x) / 48f);
-            int cellY = Mathf.FloorToInt((current.mousePosition.y - gridRect.y) / 48f);
+            int cellX = Mathf.FloorToInt((current.mousePosition.x - gridRect.x) / (CellSize + CellGap));
+            int cellY = Mathf.FloorToInt((current.mousePosition.y - gridRect.y) / (CellSize + CellGap));
             // Invalid cells are ignored only when nothing is being dragged, so a drop or rotate
             // still goes through over a hole in the grid.
             if (!backpack.IsValidCell(cellX, cellY) && dragging == null)
@@ -467,12 +467,11 @@ namespace DeltaTacticalBackpacks
         {
             // The position uses the 48 px pitch, and the size spans the gaps inside the block: a
             // 2-wide entry is 2*46+2 = 94 px.
-            return new Rect(gridRect.x + x * 48f, gridRect.y + y * 48f, width * CellSize + (width - 1) * CellGap, height * CellSize + (height - 1) * CellGap);
+            return new Rect(gridRect.x + x * (CellSize + CellGap), gridRect.y + y * (CellSize + CellGap), width * CellSize + (width - 1) * CellGap, height * CellSize + (height - 1) * CellGap);
         }
 
         /// <summary>
-        /// The literal 48 used for positions and hit tests equals CellSize + CellGap, so these
-        /// values must change together.
+        /// Positions and hit tests use the pitch CellSize + CellGap, 48 px.
         /// </summary>
         private const float CellSize = 46f;
         private const float CellGap = 2f;

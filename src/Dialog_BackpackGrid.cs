@@ -8,6 +8,7 @@
  * counts for returning or splitting are picked in a slider dialog, and the chosen count goes to
  * the backpack.
  */
+using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
 using UnityEngine;
@@ -366,7 +367,7 @@ namespace DeltaTacticalBackpacks
                 return;
             }
 
-            Find.WindowStack.Add(new FloatMenu(new System.Collections.Generic.List<FloatMenuOption>
+            Find.WindowStack.Add(new FloatMenu(new List<FloatMenuOption>
             {
                 new FloatMenuOption("DeltaTacticalBackpack_SplitStack".Translate().ToString(), () => SplitEntry(entry))
             }));
